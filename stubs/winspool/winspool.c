@@ -73,8 +73,9 @@ static char *find(const char *cls, const char *name, int cut_comma) {
 
 static int exists(const char *cls, const char *name, int cut_comma) {
   char *p = find(cls, name, cut_comma);
+  int found = p != NULL;
   free(p);
-  return p != NULL;
+  return found;
 }
 
 static void *fail(int code) { errno = code; return NULL; }
