@@ -62,7 +62,7 @@ namespace FenvoTec {
             lblStepSub.Text = "LanlaLia";
             header.Controls.Add(lblStepSub);
 
-            for (int i = 0; i < 5; i++) {
+            for (int i = 0; i < pages.Length; i++) {
                 pages[i] = new Panel();
                 pages[i].SetBounds(20, 96, 620, 330);
                 pages[i].Visible = false;
@@ -295,7 +295,7 @@ namespace FenvoTec {
             if (s < 0) s = 0;
             if (s > 4) s = 4;
             step = s;
-            for (int i = 0; i < 5; i++) pages[i].Visible = (i == s);
+            for (int i = 0; i < pages.Length; i++) pages[i].Visible = (i == s);
             lblStepTitle.Text = Translations.Lookup(steps[s]);
             btnBack.Enabled = s > 0 && s < 4;
             btnBack.Visible = s < 4;
