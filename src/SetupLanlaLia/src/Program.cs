@@ -29,7 +29,7 @@ namespace FenvoTec {
         else if (a.Equals("/PURGEAUDIT",StringComparison.OrdinalIgnoreCase)) purge=true;
         else if (a.StartsWith("/ADMINPASS=",StringComparison.OrdinalIgnoreCase)) adminpass=a.Substring(11);
       }
-      if (silent) { int code=Silent.Run(ip,queue,lang,uninst,wipe,purge,adminpass); Environment.Exit(code); return; }
+      if (silent) { Environment.Exit(Silent.Run(ip,queue,lang,uninst,wipe,purge,adminpass)); return; }
       Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new SetupForm());
     }
   }
